@@ -232,7 +232,7 @@ namespace Director.Modules
                 sendStream.Write(sentData, 0, sentData.Length);
                 sendStream.Close();
                 HttpWebResponse res = (HttpWebResponse)req.GetResponse();
-                if (res.StatusCode == HttpStatusCode.OK)
+                if (res.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     Stream ReceiveStream = res.GetResponseStream();
                     StreamReader sr = new StreamReader(ReceiveStream);

@@ -3,7 +3,6 @@ using Nancy.ModelBinding;
 using Nancy.Security;
 using Nancy.TinyIoc;
 using Director.Security;
-using OPS.Config;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -118,7 +118,7 @@ namespace Director.Modules
                 return Context.Response;
             };
 
-            Post["/getuserandnetworkinformation;"] = parameters =>
+            Post["/getuserandnetworkinformation"] = parameters =>
             {
                 string state = Printing.getUserAndNetworkInformation;
                 form.Log(state);
@@ -206,7 +206,7 @@ namespace Director.Modules
             {
                 short state = Printing.getMMFCashDrawerStatus;
                 form.Log("Cash Drawer Status: " + state.ToString());
-                return state;
+                return state.ToString();
             };
 
             Get["/getcashdrawerstatusmsg"] = parameters =>

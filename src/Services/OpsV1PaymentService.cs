@@ -9,7 +9,7 @@ namespace Director.Services
         public OPS.AuthorizationResponse MakeSaleRequest(string serverAddress, string serverPort,
             OPS.SaleRequest saleRequest, ref string errorString)
         {
-            OPS.AuthorizationResponse response = null;
+            OPS.AuthorizationResponse response = new OPS.AuthorizationResponse();
             try
             {
                 var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
@@ -20,7 +20,7 @@ namespace Director.Services
             catch (Exception ex)
             {
                 response.HasErrors = true; 
-                response.Errors.Insert(response.Errors.Length-1, ex.Message);
+                response.Errors += ex.Message;
             }
             return response;
         }
@@ -28,7 +28,7 @@ namespace Director.Services
         public OPS.RefundResponse MakeRefundRequest(string serverAddress, string serverPort,
             OPS.RefundRequest refundRequest, ref string errorString)
         {
-            OPS.RefundResponse response = null;
+            OPS.RefundResponse response = new OPS.RefundResponse();
             try
             {
                 var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort),
@@ -39,7 +39,7 @@ namespace Director.Services
             catch (Exception ex)
             {
                 response.HasErrors = true;
-                response.Errors.Insert(response.Errors.Length-1, ex.Message);
+                response.Errors += ex.Message;
             }
             return response;
         }
@@ -47,7 +47,7 @@ namespace Director.Services
         public OPS.ReversalResponse MakeReversalRequest(string serverAddress, string serverPort,
             OPS.ReversalRequest reversalRequest, ref string errorString)
         {
-            OPS.ReversalResponse response = null;
+            OPS.ReversalResponse response = new OPS.ReversalResponse();
             try
             {
                 var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
@@ -58,7 +58,7 @@ namespace Director.Services
             catch (Exception ex)
             {
                 response.HasErrors = true;
-                response.Errors.Insert(response.Errors.Length-1, ex.Message);
+                response.Errors += ex.Message;
             }
             return response;
         }
@@ -66,7 +66,7 @@ namespace Director.Services
         public OPS.AuthorizationResponse MakeAuthorizationRequest(string serverAddress, string serverPort,
             OPS.AuthorizationRequest authRequest, ref string errorString)
         {
-            OPS.AuthorizationResponse response = null;
+            OPS.AuthorizationResponse response = new OPS.AuthorizationResponse();
             try
             {
                 var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
@@ -77,7 +77,7 @@ namespace Director.Services
             catch(Exception ex)
             {
                 response.HasErrors = true;
-                response.Errors.Insert(response.Errors.Length-1, ex.Message);
+                response.Errors += ex.Message;
             }
             return response;
         }
