@@ -1,6 +1,12 @@
-# Sourced by stubs/start and tests/run (with ROOT and WORK set): starts the stand-in services in the working
-# folder (OPS V1 and V2 gRPC, Freeway) with the settings the POS, ShoWare and winspool stand-ins read,
-# and stops them when the calling script ends.
+# Sourced by stubs/start and tests/run (with ROOT and WORK set): makes the https certificate for port 8888,
+# starts the stand-in services in the working folder (OPS V1 and V2 gRPC, Freeway) with the settings the POS,
+# ShoWare and winspool stand-ins read, and stops them when the calling script ends.
+# Mono's HttpListener serves https on 8888 with these files.
+CERTS=~/.config/.mono/httplistener
+if [ ! -f $CERTS/8888.cer ] || [ ! -f $CERTS/8888.pvk ]; then
+  mkdir -p $CERTS && (cd $CERTS && makecert -r -n "CN=localhost" -sv 8888.pvk 8888.cer >/dev/null)
+fi
+
 V1SETTINGS='C:\Program Files (x86)\ObneVio\OnsitePaymentService\appSettings.json'
 [ -f "$WORK/$V1SETTINGS" ] || cp "$ROOT/stubs/appSettings.v1.json" "$WORK/$V1SETTINGS"
 mkdir -p "$WORK/ops2"

@@ -231,7 +231,7 @@ namespace Director.Modules
                 var sendStream = req.GetRequestStream();
                 sendStream.Write(sentData, 0, sentData.Length);
                 sendStream.Close();
-                HttpWebResponse res = (HttpWebResponse)req.GetResponse();
+                using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
                 if (res.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     Stream ReceiveStream = res.GetResponseStream();

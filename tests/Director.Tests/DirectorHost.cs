@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -38,6 +39,8 @@ namespace Director.Tests
         private DirectorHost()
         {
             PrinterModule.Printing = new ShoWareActiveX.ShoWarePrintingStandIn();
+            // Director's Windows paths are plain file names in the run's working folder (tests/run sets WORK).
+            Directory.SetCurrentDirectory(Environment.GetEnvironmentVariable("WORK") ?? Directory.GetCurrentDirectory());
             var ready = new ManualResetEventSlim();
             Exception failure = null;
             var ui = new Thread(() =>
@@ -78,6 +81,25 @@ namespace Director.Tests
             IDictionary<string, IEnumerable<string>> headers = null)
             => Send(Engine, method, path, body, query, authenticated, headers);
 
+        /// <summary>A new engine of the current OpsVersion that no key has paired yet.</summary>
+        public static INancyEngine UnpairedEngine()
+        {
+            var bootstrapper = new Bootstrapper();
+            bootstrapper.Initialise();
+            return bootstrapper.GetEngine();
+        }
+
+        public Reply SendTo(INancyEngine engine, string method, string path, string body = null, bool authenticated = true,
+            IDictionary<string, IEnumerable<string>> headers = null)
+            => Send(engine, method, path, body, null, authenticated, headers);
+
+        /// <summary>Runs <paramref name="action"/> on the main window's UI thread and returns its result.</summary>
+        public T OnUi<T>(Func<T> action) => (T)Form.Invoke(action);
+
+        /// <summary>A designer field of the main window (control or menu item) by name.</summary>
+        public T Field<T>(string name) =>
+            (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+
         private Reply Send(INancyEngine engine, string method, string path, string body, string query, bool authenticated,
             IDictionary<string, IEnumerable<string>> headers = null)
         {
@@ -105,6 +127,9 @@ namespace Director.Tests
                 if ((string)add.Attribute("key") == "OpsVersion") add.SetAttributeValue("value", version);
             doc.Save(file);
             ConfigurationManager.RefreshSection("appSettings");
+            // Mono's RefreshSection keeps the cached configuration: drop it so the file is read again.
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+            system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(system, null);
         }
     }
 
