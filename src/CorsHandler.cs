@@ -10,8 +10,8 @@ namespace Director
             var response = context.Response;
             if (response == null)
                 return;
-            var origin = context.Request.Headers["Origin"];
-            response.Headers["Access-Control-Allow-Origin"] = string.IsNullOrEmpty(string.Join(",", origin)) ? "*" : string.Join(",", origin);
+            var origin = string.Join(",", context.Request.Headers["Origin"]);
+            response.Headers["Access-Control-Allow-Origin"] = string.IsNullOrEmpty(origin) ? "*" : origin;
             response.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
             response.Headers["Access-Control-Allow-Headers"] = "Content-Type, DirectorUserHeader";
             response.Headers["Access-Control-Allow-Credentials"] = "true";

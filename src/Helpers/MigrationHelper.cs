@@ -32,8 +32,7 @@ namespace Director.Helpers
 
         public static void MergeAndSaveV1Config(JObject incoming)
         {
-            var config = JObject.Parse(File.ReadAllText(V1ConfigPath));
-            RenameSection(config, FileSectionName, SchemaSectionName);
+            var config = ReadV1Config();
             config.Merge(incoming, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
             RenameSection(config, SchemaSectionName, FileSectionName);
             File.WriteAllText(V1ConfigPath, config.ToString());
