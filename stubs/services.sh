@@ -1,11 +1,18 @@
 # Sourced by stubs/start and tests/run (with ROOT and WORK set): makes the https certificate for port 8888,
-# starts the stand-in services in the working folder (OPS V1 and V2 gRPC, Freeway) with the settings the POS,
+# gives CUPS a ticket and a receipt printer queue, starts the stand-in services in the working folder (OPS V1 and V2 gRPC, Freeway) with the settings the POS,
 # ShoWare and winspool stand-ins read, and stops them when the calling script ends.
 # Mono's HttpListener serves https on 8888 with these files.
 CERTS=~/.config/.mono/httplistener
 if [ ! -f $CERTS/8888.cer ] || [ ! -f $CERTS/8888.pvk ]; then
   mkdir -p $CERTS && (cd $CERTS && makecert -r -n "CN=localhost" -sv 8888.pvk 8888.cer >/dev/null)
 fi
+
+# Mono lists CUPS queues as the installed printers; nothing is sent to them (raw jobs go through winspool).
+lpstat -r | grep -q "is running" || cupsd
+for i in $(seq 50); do lpstat -r | grep -q "is running" && break; sleep 0.2; done
+for queue in BOCA_Lemur:9100 EPSON_TM-T88V_Receipt:9101; do
+  lpstat -p "${queue%%:*}" >/dev/null 2>&1 || lpadmin -p "${queue%%:*}" -E -v "socket://127.0.0.1:${queue##*:}"
+done
 
 V1SETTINGS='C:\Program Files (x86)\ObneVio\OnsitePaymentService\appSettings.json'
 [ -f "$WORK/$V1SETTINGS" ] || cp "$ROOT/stubs/appSettings.v1.json" "$WORK/$V1SETTINGS"

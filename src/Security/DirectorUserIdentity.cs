@@ -14,7 +14,7 @@ namespace Director.Security
         public IEnumerable<string> Claims { get; set; } = new string[0];
 
         /// <summary>
-        /// The header is base64 of the user name encrypted (RSA, PKCS#1 v1.5) with the public half of
+        /// The header is base64 of the user name encrypted (RSA, OAEP) with the public half of
         /// <paramref name="privateKeyXml"/>. Null (anonymous) when there is no key, no header, or it does not decrypt.
         /// </summary>
         public static IUserIdentity FromHeader(string header, string privateKeyXml)
@@ -26,7 +26,7 @@ namespace Director.Security
                 using (var rsa = new RSACryptoServiceProvider())
                 {
                     rsa.FromXmlString(privateKeyXml);
-                    var userName = Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(header), false));
+                    var userName = Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(header), true));
                     return string.IsNullOrEmpty(userName) ? null : new DirectorUserIdentity { UserName = userName };
                 }
             }

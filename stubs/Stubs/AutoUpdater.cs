@@ -25,9 +25,6 @@ namespace AutoUpdaterDotNET
             Version latest;
             try
             {
-                // This machine has no network beyond itself: only a loopback address can be reached.
-                if (!new Uri(url).IsLoopback)
-                    throw new WebException("No network: " + new Uri(url).Host + " cannot be reached from here.");
                 using var client = new WebClient();
                 var doc = XDocument.Parse(client.DownloadString(url));
                 latest = new Version(doc.Root.DescendantsAndSelf("item").Elements("version").First().Value.Trim());

@@ -33,7 +33,7 @@ namespace Director.Tests
             new Dictionary<string, IEnumerable<string>> { ["DirectorUserHeader"] = new[] { value } };
 
         private static string Encrypt(RSACryptoServiceProvider key, string user) =>
-            Convert.ToBase64String(key.Encrypt(Encoding.UTF8.GetBytes(user), false));
+            Convert.ToBase64String(key.Encrypt(Encoding.UTF8.GetBytes(user), true));
 
         [Fact]
         public void WindowLogsChannelAndReaderToggle()
@@ -95,6 +95,8 @@ namespace Director.Tests
             Assert.Equal("Director already initialized", (string)Pair(second).Json["message"]);
 
             Assert.Equal(HttpStatusCode.OK, Auth(Encrypt(first, "tester")).Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, Auth(Encrypt(second, "tester")).Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, Auth("bm9wZQ==").Status);
             Assert.Equal(HttpStatusCode.Unauthorized, Auth("v1-shutdown").Status);
             Assert.Equal(HttpStatusCode.Unauthorized, host.SendTo(engine, "GET", "/confirmAuth", authenticated: false).Status);
         }

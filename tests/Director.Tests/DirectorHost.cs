@@ -57,7 +57,7 @@ namespace Director.Tests
             ui.Start();
             if (!ready.Wait(TimeSpan.FromSeconds(30))) throw new TimeoutException("MainForm did not load");
             if (failure != null) throw failure;
-            UserHeader = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes("tester"), false));
+            UserHeader = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes("tester"), true));
         }
 
         /// <summary>Pairs the engine of the current OpsVersion with this host's key (POST /configuration).</summary>

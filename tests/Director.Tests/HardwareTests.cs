@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -40,10 +39,11 @@ namespace Director.Tests
             Assert.Equal($"'{name}' drawer kick initiated", (string)reply["message"]);
             Assert.Equal(kick, File.ReadAllBytes(Path.Combine(spool, name)));
 
-            var fallback = Path.Combine(spool, "EPSON TM-T88V Receipt");
-            var before = File.Exists(fallback) ? File.ReadAllBytes(fallback).Length : 0;
-            Assert.Equal("'EPSON TM-T88V Receipt' drawer kick initiated", (string)host.Send("GET", "/cashdrawers/apg").Json["message"]);
-            Assert.Equal(kick, File.ReadAllBytes(fallback).Skip(before));
+            // Without a name, the installed TM-T88 queue (tests/run gives CUPS one) is kicked.
+            var receipt = Path.Combine(spool, "EPSON_TM-T88V_Receipt");
+            var before = File.Exists(receipt) ? File.ReadAllBytes(receipt).Length : 0;
+            Assert.Equal("'EPSON_TM-T88V_Receipt' drawer kick initiated", (string)host.Send("GET", "/cashdrawers/apg").Json["message"]);
+            Assert.Equal(kick, File.ReadAllBytes(receipt).Skip(before));
         }
 
         [Fact]
@@ -64,8 +64,7 @@ namespace Director.Tests
         [Fact]
         public void ListsInstalledPrinters()
         {
-            var installed = PrinterSettings.InstalledPrinters.Cast<string>().ToArray();
-            Assert.Equal(installed, host.Send("GET", "/printers/").Json.ToObject<string[]>());
+            Assert.Equal(new[] { "BOCA_Lemur", "EPSON_TM-T88V_Receipt" }, host.Send("GET", "/printers/").Json.ToObject<string[]>());
         }
 
         [Fact]

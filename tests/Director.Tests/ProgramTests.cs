@@ -11,7 +11,10 @@ using Xunit;
 
 namespace Director.Tests
 {
-    /// <summary>Director started as its users start it here (mono DirectorLauncher.exe), reached over https on port 8888.</summary>
+    /// <summary>
+    /// Director started as its users start it here (mono DirectorLauncher.exe), reached over https on port 8888;
+    /// a restart keeps the release channel it saved.
+    /// </summary>
     public class ProgramTests
     {
         private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../src/bin/Release"));
@@ -28,7 +31,7 @@ namespace Director.Tests
             request.Headers.Add("Accept", "application/json");
             if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
             if (authenticated)
-                request.Headers.Add("DirectorUserHeader", Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes("tester"), false)));
+                request.Headers.Add("DirectorUserHeader", Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes("tester"), true)));
             return JToken.Parse(client.SendAsync(request).Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
         }
 
@@ -71,6 +74,9 @@ namespace Director.Tests
                     UseShellExecute = false, WorkingDirectory = Environment.CurrentDirectory
                 }).Dispose();
                 Assert.True(WaitFor(Ping, 60), "Director did not answer /ping");
+                var channel = (string)Call("GET", "")["channel"];
+                var next = channel == "beta" ? "dev" : "beta";
+                Assert.True((bool)Call("POST", "director/channel", new JObject { ["channel"] = next })["isSuccessful"]);
 
                 foreach (var version in new[] { null, "V2", "V1" })
                 {
@@ -81,6 +87,7 @@ namespace Director.Tests
                         Assert.True((bool)Call("POST", "ops/version", new JObject { ["version"] = version }, true)["data"]["requiresRestart"]);
                         Assert.True(WaitFor(() => LogSince(offset).Contains(message), 60), "no restart message for " + version);
                         Assert.True(WaitFor(Ping, 60), "Director did not come back after the restart");
+                        Assert.Equal(next, (string)Call("GET", "")["channel"]);
                         Thread.Sleep(1000);
                         var log = LogSince(offset);
                         Assert.Equal(1, log.Split(new[] { message }, StringSplitOptions.None).Length - 1);
@@ -91,6 +98,7 @@ namespace Director.Tests
                     Assert.Equal(version ?? "V1", (string)Call("GET", "ops/version", authenticated: true)["data"]["version"]);
                 }
 
+                Call("POST", "director/channel", new JObject { ["channel"] = channel });
                 Assert.Equal("shutting down", (string)Call("POST", "shutdown")["status"]);
                 Assert.True(WaitFor(() => !Ping(), 30), "Director still answers after /shutdown");
                 Assert.True(WaitFor(() => Launchers().All(others.Contains), 30), "Director process still running after /shutdown");
