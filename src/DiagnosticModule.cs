@@ -65,8 +65,8 @@ namespace Director
             };
 
             // --- Release channel (remote channel switching) ------------------------
-            // These channel-management endpoints do not require authentication, like
-            // the /shutdown endpoint.
+            // Reading the channel and the update check do not require authentication, like
+            // the /shutdown endpoint; changing the channel does.
 
             Get["/director/channel"] = parameters => Response.AsJson(
                 new
@@ -78,6 +78,7 @@ namespace Director
                 .WithStatusCode(HttpStatusCode.OK);
 
             Post["/director/channel"] = parameters => {
+                this.RequiresAuthentication();
                 var req = this.Bind<ChannelRequest>();
                 var newChannel = (req.channel ?? string.Empty).Trim();
                 var valid = Settings.Default.PotentialChannels.Split(',');

@@ -38,12 +38,12 @@ namespace Director.Modules
                 }
 
                 byte[] arrRawdata = { 27, 112, 48, 55, 121 };
-                RawPrinterHelper.SendStringToPrinter(p, System.Text.Encoding.ASCII.GetString(arrRawdata));
+                bool sent = RawPrinterHelper.SendStringToPrinter(p, System.Text.Encoding.ASCII.GetString(arrRawdata));
 
                 return new DirectorResponse
                 {
-                    isSuccessful = true,
-                    message = "'" + p + "' drawer kick initiated"
+                    isSuccessful = sent,
+                    message = "'" + p + "' drawer kick " + (sent ? "initiated" : "failed")
                 };
             };
 
@@ -99,33 +99,37 @@ namespace Director.Modules
 
                 //Open device so that we can get its properties.
                 cashDrawer.Open();
-
-                if (cashDrawer.DrawerOpened)
-                {
-                    response.message = "Cash drawer (" + cashDrawer.DeviceName + ") is already open.";
-                    cashDrawer.Close();
-                    return response;
-                }
-
-                //Claim the device to get exclusive access and enable it to allow OposCashDrawer::OpenDrawer.
                 try
                 {
-                    cashDrawer.Claim(1000);
+                    if (cashDrawer.DrawerOpened)
+                    {
+                        response.message = "Cash drawer (" + cashDrawer.DeviceName + ") is already open.";
+                        return response;
+                    }
+
+                    //Claim the device to get exclusive access and enable it to allow OposCashDrawer::OpenDrawer.
+                    try
+                    {
+                        cashDrawer.Claim(1000);
+                    }
+                    catch
+                    {
+                        response.message = "Failed to claim (" + cashDrawer.DeviceName + "). It may be in use by another device.";
+                        return response;
+                    }
+                    cashDrawer.DeviceEnabled = true;
+
+                    //Open the specified drawer.
+                    cashDrawer.OpenDrawer();
+                    response.isSuccessful = true;
+                    response.message = "Cash Drawer (" + cashDrawer.DeviceName + ") Opened";
+
+                    return response;
                 }
-                catch
+                finally
                 {
-                    response.message = "Failed to claim (" + cashDrawer.DeviceName + "). It may be in use by another device.";
+                    cashDrawer.Close();
                 }
-                cashDrawer.DeviceEnabled = true;
-
-                //Open the specified drawer.
-                cashDrawer.OpenDrawer();
-                response.isSuccessful = true;
-                response.message = "Cash Drawer (" + cashDrawer.DeviceName + ") Opened";
-
-                cashDrawer.Close();
-
-                return response;
             };
 
             Get["/"] = parameters =>

@@ -228,9 +228,8 @@ namespace Director.Modules
                 req.ContentType = "text/xml; encoding='utf-8'";
                 req.ContentLength = sentData.Length;
                 req.Method = "POST";
-                var sendStream = req.GetRequestStream();
-                sendStream.Write(sentData, 0, sentData.Length);
-                sendStream.Close();
+                using (var sendStream = req.GetRequestStream())
+                    sendStream.Write(sentData, 0, sentData.Length);
                 using HttpWebResponse res = (HttpWebResponse)req.GetResponse();
                 if (res.StatusCode == System.Net.HttpStatusCode.OK)
                 {

@@ -309,7 +309,7 @@ namespace Director.Modules
                     {
                         var opsCartItem = new OPS.CartItem();
 
-                        obneVioSaleRequest.gpsSubsequentPaymentRequest?.cartItems.ForEach(delegate (JsonCartItem obneViocartItem)
+                        obneVioSaleRequest.gpsSubsequentPaymentRequest?.cartItems?.ForEach(delegate (JsonCartItem obneViocartItem)
                         {
                             opsCartItem.ProductCode = obneViocartItem.productCode;
                             opsCartItem.ProductDescription = obneViocartItem.productDescription;
@@ -442,10 +442,10 @@ namespace Director.Modules
                     // 6.11 swapped the ShiftId and TicketNumber, however we need the ShiftId in Adyen's TicketNumber field for this transaction type only
                     if ((opsGateway ?? "").ToLower() == "adyen")
                     {
-                        // This is the same assignment order as the other routes: ShiftId first,
-                        // then TicketNumber.
+                        // ShiftId takes the ticket number as on the other routes; TicketNumber takes the ShiftId.
+                        var shiftId = authorizationRequest.ShiftId;
                         authorizationRequest.ShiftId = authorizationRequest.TicketNumber;
-                        authorizationRequest.TicketNumber = authorizationRequest.ReferenceNumber;
+                        authorizationRequest.TicketNumber = shiftId;
                     }
 
                     var result = opsService.MakeAuthorizationRequest(opsIp, opsPort, authorizationRequest, ref ErrorString);

@@ -274,8 +274,15 @@ namespace Director.Modules
                     jobsCompleted++;
                     form.Log("Printing...");
                     form.Log("Job " + job.printJobName + " printing, with " + job.ParameterStr);
-                    bool printStatus = PrinterModule.Printing.WebPrint(ref job.printJobName, ref job.ParameterStr);
-                    form.Log("Printing completed succesfully? " + printStatus.ToString());
+                    try
+                    {
+                        bool printStatus = PrinterModule.Printing.WebPrint(ref job.printJobName, ref job.ParameterStr);
+                        form.Log("Printing completed succesfully? " + printStatus.ToString());
+                    }
+                    catch (Exception ex)
+                    {
+                        form.Log(ex.Message);
+                    }
                     form.Log("Jobs Completed: " + jobsCompleted.ToString() + Environment.NewLine);
                 }
             }

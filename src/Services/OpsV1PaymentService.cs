@@ -10,9 +10,10 @@ namespace Director.Services
             OPS.SaleRequest saleRequest, ref string errorString)
         {
             OPS.AuthorizationResponse response = new OPS.AuthorizationResponse();
+            Channel channel = null;
             try
             {
-                var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
+                channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
                     ChannelCredentials.Insecure);
                 var client = new OPS.GlobalPaymentSolution.GlobalPaymentSolutionClient(channel);
                 response = client.MakeSaleRequest(saleRequest);
@@ -22,6 +23,10 @@ namespace Director.Services
                 response.HasErrors = true; 
                 response.Errors += ex.Message;
             }
+            finally
+            {
+                channel?.ShutdownAsync().Wait();
+            }
             return response;
         }
  
@@ -29,9 +34,10 @@ namespace Director.Services
             OPS.RefundRequest refundRequest, ref string errorString)
         {
             OPS.RefundResponse response = new OPS.RefundResponse();
+            Channel channel = null;
             try
             {
-                var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort),
+                channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort),
                     ChannelCredentials.Insecure);
                 var client = new OPS.GlobalPaymentSolution.GlobalPaymentSolutionClient(channel);
                 response = client.MakeRefundRequest(refundRequest);
@@ -41,6 +47,10 @@ namespace Director.Services
                 response.HasErrors = true;
                 response.Errors += ex.Message;
             }
+            finally
+            {
+                channel?.ShutdownAsync().Wait();
+            }
             return response;
         }
         
@@ -48,9 +58,10 @@ namespace Director.Services
             OPS.ReversalRequest reversalRequest, ref string errorString)
         {
             OPS.ReversalResponse response = new OPS.ReversalResponse();
+            Channel channel = null;
             try
             {
-                var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
+                channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
                     ChannelCredentials.Insecure);
                 var client = new OPS.GlobalPaymentSolution.GlobalPaymentSolutionClient(channel);
                 response = client.MakeReversalRequest(reversalRequest);
@@ -60,6 +71,10 @@ namespace Director.Services
                 response.HasErrors = true;
                 response.Errors += ex.Message;
             }
+            finally
+            {
+                channel?.ShutdownAsync().Wait();
+            }
             return response;
         }
         
@@ -67,9 +82,10 @@ namespace Director.Services
             OPS.AuthorizationRequest authRequest, ref string errorString)
         {
             OPS.AuthorizationResponse response = new OPS.AuthorizationResponse();
+            Channel channel = null;
             try
             {
-                var channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
+                channel = new Channel(String.Format("{0}:{1}", serverAddress, serverPort), 
                     ChannelCredentials.Insecure);
                 var client = new OPS.GlobalPaymentSolution.GlobalPaymentSolutionClient(channel);
                 response = client.MakeAuthorizationRequest(authRequest);
@@ -79,13 +95,17 @@ namespace Director.Services
                 response.HasErrors = true;
                 response.Errors += ex.Message;
             }
+            finally
+            {
+                channel?.ShutdownAsync().Wait();
+            }
             return response;
         }
 
         public bool IsPinPadAvailable(string pinPadIp)
         {
-            Ping ping = new Ping();
-            return ping.Send(pinPadIp, 1000).Status == IPStatus.Success;
+            using (Ping ping = new Ping())
+                return ping.Send(pinPadIp, 1000).Status == IPStatus.Success;
         }
 
         // V1 has no diagnostic status-message channel — callers cope with empty.

@@ -267,7 +267,7 @@ namespace Director.Services
                 oldCts?.Dispose();
                 // The task is not awaited. RunMonitoringAsync swallows all its own exceptions, so
                 // a monitoring failure never reaches the sale.
-                Task.Run(() => RunMonitoringAsync(_monitorCts.Token));
+                Task.Run(() => RunMonitoringAsync(newCts.Token));
 
                 SaleResponse v2Response;
                 try
@@ -516,8 +516,8 @@ namespace Director.Services
         {
             // Send blocks for up to 1000 ms. Exceptions from Ping, such as for a null address or
             // an unresolvable host name, are not caught here and reach the caller.
-            var ping = new Ping();
-            return ping.Send(pinPadIp, 1000).Status == IPStatus.Success;
+            using (var ping = new Ping())
+                return ping.Send(pinPadIp, 1000).Status == IPStatus.Success;
         }
 
         // ── Status messages ───────────────────────────────────────────────────

@@ -31,13 +31,13 @@ namespace OpsV1Service
 
         static string Invoice(int seq) { return DateTime.Now.ToString("yyyyMMdd") + "." + seq.ToString("D6"); }
 
-        static void Log(string operation, string reference, double amount, bool approved)
+        static void Log(string operation, string reference, string ticket, double amount, bool approved)
         {
-            Console.WriteLine("{0} ref {1} amount {2:0.00}: {3}", operation, reference, amount, approved ? "Approved" : "Declined");
+            Console.WriteLine("{0} ref {1} ticket {2} amount {3:0.00}: {4}", operation, reference, ticket, amount, approved ? "Approved" : "Declined");
         }
 
         // Approves a positive amount; the card is identified by the request's token, or a new token is issued.
-        static AuthorizationResponse Authorize(string operation, double amount, string token, string reference)
+        static AuthorizationResponse Authorize(string operation, double amount, string token, string reference, string ticket)
         {
             var response = new AuthorizationResponse();
             if (amount > 0)
@@ -59,13 +59,13 @@ namespace OpsV1Service
                 response.HasErrors = true;
                 response.Errors = operation + " declined: the transaction amount must be positive.";
             }
-            Log(operation, reference, amount, response.IsApproved);
+            Log(operation, reference, ticket, amount, response.IsApproved);
             return response;
         }
 
         public override Task<AuthorizationResponse> MakeSaleRequest(SaleRequest request, ServerCallContext context)
         {
-            var response = Authorize("Sale", request.TransactionAmount, request.PaymentAccountId, request.ReferenceNumber);
+            var response = Authorize("Sale", request.TransactionAmount, request.PaymentAccountId, request.ReferenceNumber, request.TicketNumber);
             if (response.IsApproved && request.GpsSubsequentPaymentRequest != null)
                 response.GpsTransResponse = new GlobalPaymentStoreTransResponse { PaymentReference = "GPS-" + response.TransactionId + "-" + response.PaymentAccountId, HasFailed = false };
             return Task.FromResult(response);
@@ -73,12 +73,12 @@ namespace OpsV1Service
 
         public override Task<AuthorizationResponse> MakeAuthorizationRequest(AuthorizationRequest request, ServerCallContext context)
         {
-            return Task.FromResult(Authorize("Authorization", request.TransactionAmount, request.PaymentAccountId, request.ReferenceNumber));
+            return Task.FromResult(Authorize("Authorization", request.TransactionAmount, request.PaymentAccountId, request.ReferenceNumber, request.TicketNumber));
         }
 
         public override Task<RefundResponse> MakeRefundRequest(RefundRequest request, ServerCallContext context)
         {
-            var auth = Authorize("Refund", request.TransactionAmount, request.PaymentAccountId, request.ReferenceNumber);
+            var auth = Authorize("Refund", request.TransactionAmount, request.PaymentAccountId, request.ReferenceNumber, request.TicketNumber);
             var response = new RefundResponse
             {
                 IsApproved = auth.IsApproved, StatusCode = auth.StatusCode, HasErrors = auth.HasErrors, Errors = auth.Errors,
@@ -108,7 +108,7 @@ namespace OpsV1Service
                 response.HasErrors = true;
                 response.Errors = "Reversal declined: neither OriginalReference nor Invoice names the transaction to reverse.";
             }
-            Log("Reversal", request.ReferenceNumber, request.TransactionAmount, response.IsApproved);
+            Log("Reversal", request.ReferenceNumber, request.TicketNumber, request.TransactionAmount, response.IsApproved);
             return Task.FromResult(response);
         }
     }

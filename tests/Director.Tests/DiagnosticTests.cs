@@ -27,7 +27,7 @@ namespace Director.Tests
         private string Label => host.OnUi(() => host.Field<Label>("channelLabel").Text);
 
         private JToken SetChannel(string channel) =>
-            host.Send("POST", "/director/channel", new JObject { ["channel"] = channel }.ToString(), authenticated: false).Json;
+            host.Send("POST", "/director/channel", new JObject { ["channel"] = channel }.ToString()).Json;
 
         private static Dictionary<string, IEnumerable<string>> UserHeader(string value) =>
             new Dictionary<string, IEnumerable<string>> { ["DirectorUserHeader"] = new[] { value } };
@@ -111,6 +111,9 @@ namespace Director.Tests
             var next = before == "beta" ? "dev" : "beta";
             try
             {
+                var anonymous = host.Send("POST", "/director/channel", new JObject { ["channel"] = next }.ToString(), authenticated: false);
+                Assert.Equal(HttpStatusCode.Unauthorized, anonymous.Status);
+                Assert.Equal(before, Channel());
                 Assert.True((bool)SetChannel(next)["isSuccessful"]);
                 Assert.Equal(next, Channel());
                 Assert.Equal(next, Channel(fromFile: true));

@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using HttpStatusCode = Nancy.HttpStatusCode;
+using Microsoft.PointOfService;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -44,12 +46,32 @@ namespace Director.Tests
             var before = File.Exists(receipt) ? File.ReadAllBytes(receipt).Length : 0;
             Assert.Equal("'EPSON_TM-T88V_Receipt' drawer kick initiated", (string)host.Send("GET", "/cashdrawers/apg").Json["message"]);
             Assert.Equal(kick, File.ReadAllBytes(receipt).Skip(before));
+
+            // a printer that can't take the job is reported
+            Environment.SetEnvironmentVariable("WINSPOOL_DIR", typeof(HardwareTests).Assembly.Location);
+            try
+            {
+                var failed = host.Send("GET", "/cashdrawers/apg", query: "PrinterName=" + name).Json;
+                Assert.Equal($"False/'{name}' drawer kick failed", $"{failed["isSuccessful"]}/{failed["message"]}");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINSPOOL_DIR", spool);
+            }
         }
 
         [Fact]
         public void OposDrawersListOpenAndReportAlreadyOpenOrMissing()
         {
             Assert.Equal(new[] { "Cash_Drawer#1", "Cash_Drawer#2" }, host.Send("GET", "/cashdrawers/").Json.ToObject<string[]>());
+            // a drawer that another holder has claimed is reported as such
+            var explorer = new PosExplorer();
+            var holder = (CashDrawer)explorer.CreateInstance(explorer.GetDevices("CashDrawer")[1]);
+            holder.Open();
+            holder.Claim(1000);
+            var claimed = host.Send("GET", "/cashdrawers/mmf", query: "CashDrawerName=Cash_Drawer%232").Json;
+            Assert.Equal("False/Failed to claim (Cash_Drawer#2). It may be in use by another device.", $"{claimed["isSuccessful"]}/{claimed["message"]}");
+            holder.Close();
             var opened = host.Send("GET", "/cashdrawers/mmf", query: "CashDrawerName=Cash_Drawer%231").Json;
             Assert.True((bool)opened["isSuccessful"]);
             Assert.Equal("Cash Drawer (Cash_Drawer#1) Opened", (string)opened["message"]);
@@ -70,6 +92,20 @@ namespace Director.Tests
         [Fact]
         public void WebPrintJobIsPrintedOnTheQueueThread()
         {
+            // a job the print component fails on is logged, and the queue goes on
+            var spoolFolder = Environment.GetEnvironmentVariable("SHOWARE_SPOOL");
+            var failed = "Failed-" + Guid.NewGuid().ToString("N");
+            Environment.SetEnvironmentVariable("SHOWARE_SPOOL", typeof(HardwareTests).Assembly.Location);
+            try
+            {
+                Printer("POST", "webprint", new JObject { ["printJobName"] = failed, ["ParameterStr"] = "" });
+                Func<string> after = () => host.OnUi(() => host.Field<TextBox>("logTextBox").Text).Split(new[] { "Job " + failed + " printing" }, StringSplitOptions.None).ElementAtOrDefault(1);
+                for (var i = 0; i < 100 && after()?.Contains("Jobs Completed") != true; i++) Thread.Sleep(100);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SHOWARE_SPOOL", spoolFolder);
+            }
             var job = "Ticket-" + Guid.NewGuid().ToString("N");
             var reply = Printer("POST", "webprint", new JObject { ["printJobName"] = job, ["ParameterStr"] = "seat=A1" });
             Assert.Equal("Print job added to queue.", reply.Text);

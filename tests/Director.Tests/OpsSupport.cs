@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Accesso.OnSitePayments.Contracts.Configuration;
@@ -43,6 +44,12 @@ namespace Director.Tests
             using (var s = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "Director.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var r = new StreamReader(s)) return r.ReadToEnd();
         }
+
+        /// <summary>Established connections from a client on this machine to <paramref name="port"/>.</summary>
+        protected static int ConnectionsTo(int port) =>
+            new[] { "/proc/net/tcp", "/proc/net/tcp6" }.SelectMany(File.ReadAllLines).Skip(1)
+                .Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                .Count(f => f[2].EndsWith(":" + port.ToString("X4")) && f[3] == "01");
 
         protected static int ClosedPort()
         {

@@ -30,6 +30,10 @@ namespace Director.Tests
             Assert.Equal(new[] { "SKU-A/PC-A/A ticket/1", "SKU-B/PC-B/B ticket/3" },
                 gps["cartItems"].Select(i => $"{i["productSKU"]}/{i["productCode"]}/{i["productDescription"]}/{i["quantity"]}"));
 
+            // a subsequent payment without cart items
+            var noItems = Post("/ops/makeSaleRequest", new JObject { ["transactionAmount"] = 1, ["gpsSubsequentPaymentRequest"] = new JObject { ["payment_index"] = 1 } });
+            Assert.True((bool)noItems["data"]["opsResponse"]["isApproved"], (string)noItems["message"]);
+
             var refund = Post("/ops/makeRefundRequest", new { transactionAmount = 0 })["data"]["opsResponse"];
             Assert.Equal("Declined", (string)refund["statusCode"]);
             Assert.Equal("Refund declined: the transaction amount must be positive.", (string)refund["errors"]);
@@ -44,6 +48,8 @@ namespace Director.Tests
             var inquiry = Post("/ops/makeTransactionInquiry", new { transactionAmount = 4, gpRefundPaymentRequest = new { paymentReference = "P1" } })["data"];
             Assert.Equal("GPR-" + inquiry["opsResponse"]["transactionId"] + "-P1", (string)inquiry["opsResponse"]["gpRefundResponse"]["refundReference"]);
             Assert.Equal(12345, (int)inquiry["opsRequest"]["pinPadId"]);
+            // each call's channel is shut down
+            Assert.Equal(0, ConnectionsTo(50051));
         }
 
         [Fact]
@@ -214,6 +220,9 @@ namespace Director.Tests
                 // adyen: ShiftId takes the ticket number, TicketNumber the reference number
                 Assert.Equal("5/9/12345/77/adyen", $"{request["shiftId"]}/{request["ticketNumber"]}/{request["pinPadId"] ?? request["laneId"]}/{data["opsMerchantId"]}/{data["opsPaymentGateway"]}");
             }
+            // an authorization sends the ShiftId as its ticket number (the OPS V1 stand-in logs what it got)
+            pay("makeAuthorizationRequest");
+            Assert.Contains("Authorization ref 9 ticket S amount 2.00", File.ReadAllText("opsv1.log"));
 
             settings.Remove("adyen");
             WriteV1(settings);

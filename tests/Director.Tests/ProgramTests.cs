@@ -76,7 +76,8 @@ namespace Director.Tests
                 Assert.True(WaitFor(Ping, 60), "Director did not answer /ping");
                 var channel = (string)Call("GET", "")["channel"];
                 var next = channel == "beta" ? "dev" : "beta";
-                Assert.True((bool)Call("POST", "director/channel", new JObject { ["channel"] = next })["isSuccessful"]);
+                Call("POST", "configuration", new JObject { ["pk"] = rsa.ToXmlString(true) });
+                Assert.True((bool)Call("POST", "director/channel", new JObject { ["channel"] = next }, true)["isSuccessful"]);
 
                 foreach (var version in new[] { null, "V2", "V1" })
                 {
@@ -98,7 +99,7 @@ namespace Director.Tests
                     Assert.Equal(version ?? "V1", (string)Call("GET", "ops/version", authenticated: true)["data"]["version"]);
                 }
 
-                Call("POST", "director/channel", new JObject { ["channel"] = channel });
+                Call("POST", "director/channel", new JObject { ["channel"] = channel }, true);
                 Assert.Equal("shutting down", (string)Call("POST", "shutdown")["status"]);
                 Assert.True(WaitFor(() => !Ping(), 30), "Director still answers after /shutdown");
                 Assert.True(WaitFor(() => Launchers().All(others.Contains), 30), "Director process still running after /shutdown");
