@@ -30,6 +30,15 @@ namespace Director.Tests
             ["requestId"] = "R-1", ["merchantReferenceCode"] = "M-1", ["orderNumber"] = order, ["freewayUrl"] = "http://localhost:9080/"
         };
 
+        /// <summary>Runs <paramref name="action"/> with the spool folder variable <paramref name="name"/> naming a file, so the stand-in can't spool there.</summary>
+        private static void WithSpoolUnwritable(string name, Action action)
+        {
+            var saved = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, typeof(HardwareTests).Assembly.Location);
+            try { action(); }
+            finally { Environment.SetEnvironmentVariable(name, saved); }
+        }
+
         [Fact]
         public void DrawerKickSpoolsEscPosToTheReceiptPrinter()
         {
@@ -48,16 +57,11 @@ namespace Director.Tests
             Assert.Equal(kick, File.ReadAllBytes(receipt).Skip(before));
 
             // a printer that can't take the job is reported
-            Environment.SetEnvironmentVariable("WINSPOOL_DIR", typeof(HardwareTests).Assembly.Location);
-            try
+            WithSpoolUnwritable("WINSPOOL_DIR", () =>
             {
                 var failed = host.Send("GET", "/cashdrawers/apg", query: "PrinterName=" + name).Json;
                 Assert.Equal($"False/'{name}' drawer kick failed", $"{failed["isSuccessful"]}/{failed["message"]}");
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("WINSPOOL_DIR", spool);
-            }
+            });
         }
 
         [Fact]
@@ -93,19 +97,13 @@ namespace Director.Tests
         public void WebPrintJobIsPrintedOnTheQueueThread()
         {
             // a job the print component fails on is logged, and the queue goes on
-            var spoolFolder = Environment.GetEnvironmentVariable("SHOWARE_SPOOL");
             var failed = "Failed-" + Guid.NewGuid().ToString("N");
-            Environment.SetEnvironmentVariable("SHOWARE_SPOOL", typeof(HardwareTests).Assembly.Location);
-            try
+            WithSpoolUnwritable("SHOWARE_SPOOL", () =>
             {
                 Printer("POST", "webprint", new JObject { ["printJobName"] = failed, ["ParameterStr"] = "" });
                 Func<string> after = () => host.OnUi(() => host.Field<TextBox>("logTextBox").Text).Split(new[] { "Job " + failed + " printing" }, StringSplitOptions.None).ElementAtOrDefault(1);
                 for (var i = 0; i < 100 && after()?.Contains("Jobs Completed") != true; i++) Thread.Sleep(100);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("SHOWARE_SPOOL", spoolFolder);
-            }
+            });
             var job = "Ticket-" + Guid.NewGuid().ToString("N");
             var reply = Printer("POST", "webprint", new JObject { ["printJobName"] = job, ["ParameterStr"] = "seat=A1" });
             Assert.Equal("Print job added to queue.", reply.Text);
