@@ -309,16 +309,16 @@ namespace Director.Modules
                     {
                         var opsCartItem = new OPS.CartItem();
 
-                        obneVioSaleRequest.gpsSubsequentPaymentRequest?.cartItems?.ForEach(delegate (JsonCartItem obneViocartItem)
+                        obneVioSaleRequest.gpsSubsequentPaymentRequest?.cartItems?.ForEach(delegate (JsonCartItem obneVioCartItem)
                         {
-                            opsCartItem.ProductCode = obneViocartItem.productCode;
-                            opsCartItem.ProductDescription = obneViocartItem.productDescription;
-                            opsCartItem.ProductSKU = obneViocartItem.productSKU;
-                            opsCartItem.ProductName = obneViocartItem.productName;
-                            opsCartItem.Quantity = obneViocartItem.quantity;
-                            opsCartItem.TaxAmount = obneViocartItem.taxAmount;
-                            opsCartItem.TaxIncluded = obneViocartItem.taxIncluded;
-                            opsCartItem.UnitPrice = obneViocartItem.unitPrice;
+                            opsCartItem.ProductCode = obneVioCartItem.productCode;
+                            opsCartItem.ProductDescription = obneVioCartItem.productDescription;
+                            opsCartItem.ProductSKU = obneVioCartItem.productSKU;
+                            opsCartItem.ProductName = obneVioCartItem.productName;
+                            opsCartItem.Quantity = obneVioCartItem.quantity;
+                            opsCartItem.TaxAmount = obneVioCartItem.taxAmount;
+                            opsCartItem.TaxIncluded = obneVioCartItem.taxIncluded;
+                            opsCartItem.UnitPrice = obneVioCartItem.unitPrice;
 
                             opsCartItems.Add(opsCartItem);
                             opsCartItem = null;
@@ -1874,16 +1874,16 @@ namespace Director.Modules
                                 var fpDbg = setReq.Payment?.FreedomPay;
                                 var fcDbg = fpDbg?.FccConfiguration;
                                 var fsDbg = fcDbg?.FccServer;
-                                var fcDbg2 = fcDbg?.FccClient;
+                                var fccClientDbg = fcDbg?.FccClient;
                                 string dbg = $"provider=FreedomPay" +
                                     $" storeId={fpDbg?.StoreId}" +
                                     $" fccConfig.null={(fcDbg == null)}" +
                                     $" fccServer.null={(fsDbg == null)}" +
                                     $" fccServer.port={fsDbg?.Port}" +
                                     $" fccServer.url={fsDbg?.FreewayServerUrl}" +
-                                    $" fccClient.null={(fcDbg2 == null)}" +
-                                    $" fccClient.sugTip.null={(fcDbg2?.SuggestedTipPercentages == null)}" +
-                                    $" fccClient.netDevice.null={(fcDbg2?.NetworkDevice == null)}" +
+                                    $" fccClient.null={(fccClientDbg == null)}" +
+                                    $" fccClient.sugTip.null={(fccClientDbg?.SuggestedTipPercentages == null)}" +
+                                    $" fccClient.netDevice.null={(fccClientDbg?.NetworkDevice == null)}" +
                                     $" laneTimeout={fcDbg?.LaneTimeoutSeconds}" +
                                     $" freewayTimeout={fcDbg?.FreewayTimeoutSeconds}";
                                 Logger.Info("[OPS V2] FreedomPay SetRequest debug: " + dbg);

@@ -173,11 +173,11 @@ namespace Director.Services
                 // No response content is inspected. Only a thrown exception is noticed.
                 client.CancelInProgress(new CancelInProgressRequest(), GetCallOptions());
             }
-            catch (Exception cance)
+            catch (Exception ex)
             {
                 // Any failure, including the service being down, is logged and swallowed, and the
                 // transaction request that follows goes ahead regardless.
-                Logger.Info("[OPS V2] CancelInProgress (pre-transaction cleanup) skipped: " + cance.Message);
+                Logger.Info("[OPS V2] CancelInProgress (pre-transaction cleanup) skipped: " + ex.Message);
             }
         }
 
