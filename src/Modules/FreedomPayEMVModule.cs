@@ -23,8 +23,8 @@ namespace Director.Modules
                 XElement sXml = new XElement("POSRequest");
 
                 sXml.Add(new XElement("RequestType", settings.requestType));
-                sXml.Add(new XElement("StoreId", new string('*', (settings.storeId).Length)));
-                sXml.Add(new XElement("TerminalId", new string('*', (settings.terminalId).Length)));
+                sXml.Add(new XElement("StoreId", new string('*', settings.storeId.Length)));
+                sXml.Add(new XElement("TerminalId", new string('*', settings.terminalId.Length)));
                 sXml.Add(new XElement("ChargeAmount", settings.amount));
                 sXml.Add(new XElement("RequestGuid", settings.requestGuid));
                 sXml.Add(new XElement("MerchantReferenceCode", settings.merchantReferenceCode));
@@ -122,8 +122,8 @@ namespace Director.Modules
                     XDocument xdoc = new XDocument(
                             new XElement("POSRequest",
                                 new XElement("RequestType", settings.requestType),
-                                new XElement("StoreId", new string('*', (settings.storeId).Length)),
-                                new XElement("TerminalId", new string('*', (settings.terminalId).Length)),
+                                new XElement("StoreId", new string('*', settings.storeId.Length)),
+                                new XElement("TerminalId", new string('*', settings.terminalId.Length)),
                                 new XElement("ChargeAmount", settings.amount),
                                 new XElement("RequestId", settings.requestId),
                                 new XElement("MerchantReferenceCode", settings.merchantReferenceCode),
@@ -173,8 +173,8 @@ namespace Director.Modules
                     XDocument xdoc = new XDocument(
                             new XElement("POSRequest",
                                 new XElement("RequestType", settings.requestType),
-                                new XElement("StoreId", new string('*', (settings.storeId).Length)),
-                                new XElement("TerminalId", new string('*', (settings.terminalId).Length)),
+                                new XElement("StoreId", new string('*', settings.storeId.Length)),
+                                new XElement("TerminalId", new string('*', settings.terminalId.Length)),
                                 new XElement("ChargeAmount", settings.amount),
                                 new XElement("RequestId", settings.requestId),
                                 new XElement("MerchantReferenceCode", settings.merchantReferenceCode),

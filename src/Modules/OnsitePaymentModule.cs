@@ -129,7 +129,7 @@ namespace Director.Modules
                                 {
                                     // Whitespace is trimmed before parsing, so " 42 " gives 42. A
                                     // non-numeric TID marks the configuration invalid.
-                                    if (int.TryParse((((string)c["3CxPayment"]["TID"]) ?? "").Trim(), out int tidValue))
+                                    if (int.TryParse(((string)c["3CxPayment"]["TID"] ?? "").Trim(), out int tidValue))
                                     {
                                         pinPadId = tidValue;
                                     }
@@ -157,7 +157,7 @@ namespace Director.Modules
                                 }
                                 if (ValidateToken(threeCxPayment, "MerchantId"))
                                 {
-                                    if (int.TryParse(((((string)c["3CxPayment"]["MerchantId"]) ?? "").Trim()), out int merchantIdValue))
+                                    if (int.TryParse(((string)c["3CxPayment"]["MerchantId"] ?? "").Trim(), out int merchantIdValue))
                                     {
                                         merchantId = merchantIdValue;
                                     }
@@ -184,7 +184,7 @@ namespace Director.Modules
                                     // gives 12345. A value with no dash is parsed whole. A
                                     // trailing dash, as in "ABC-", also falls back to the whole
                                     // string, which then fails to parse.
-                                    string rawTerminalId = ((string)c["adyen"]["TerminalID"]).ToString();
+                                    string rawTerminalId = (string)c["adyen"]["TerminalID"];
                                     int lastDashIdx = rawTerminalId.LastIndexOf('-');
                                     string numericPart = (lastDashIdx != -1 && lastDashIdx < rawTerminalId.Length - 1)
                                         ? rawTerminalId.Substring(lastDashIdx + 1)
@@ -215,7 +215,7 @@ namespace Director.Modules
                                 }
                                 if (ValidateToken(adyen, "MerchantId"))
                                 {
-                                    if (int.TryParse(((((string)c["adyen"]["MerchantId"]) ?? "").Trim()), out int merchantIdValue))
+                                    if (int.TryParse(((string)c["adyen"]["MerchantId"] ?? "").Trim(), out int merchantIdValue))
                                     {
                                         merchantId = merchantIdValue;
                                     }
@@ -321,7 +321,6 @@ namespace Director.Modules
                             opsCartItem.UnitPrice = obneVioCartItem.unitPrice;
 
                             opsCartItems.Add(opsCartItem);
-                            opsCartItem = null;
                             // A new CartItem is created after each Add, so every list entry is a
                             // separate object. Reusing one instance would leave every entry
                             // holding the last item's values.
@@ -553,16 +552,15 @@ namespace Director.Modules
                             };
                         }
 
-                        // pedUnreachable relies on exact equality with these two message strings
-                        // from TryPingStatus. If that wording changes, an unreachable terminal is
-                        // reported as a service outage and pedUnreachable stays false.
+                        // pedUnreachable is set when TryPingStatus returns one of its two
+                        // "service running" messages.
                         string pingError = opsV2ConfigService.TryPingStatus();
                         bool pingOk      = pingError == null;
 
                         // Detect "service running but payment terminal / provider not reachable".
                         bool isMisconfig = !pingOk && (
-                            pingError == "OPS V2 is running but could not contact the payment terminal." ||
-                            pingError == "OPS V2 is running but no payment provider is configured."
+                            pingError == OpsV2ConfigService.MsgRunningBadConfig ||
+                            pingError == OpsV2ConfigService.MsgRunningNoProvider
                         );
 
                         // This uses the same transition rule as the configuration status: the

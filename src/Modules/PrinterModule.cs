@@ -224,7 +224,7 @@ namespace Director.Modules
                 try
                 {
                     Type t = Type.GetTypeFromCLSID(new Guid("BF535BD4-74E1-4A30-9761-3406B2F38A2F"));
-                    PrinterModule.Printing = ((ShoWarePrinting)(Activator.CreateInstance(t)));
+                    PrinterModule.Printing = (ShoWarePrinting)Activator.CreateInstance(t);
                     string currPrinterName = printerName ?? Printing.getPrinterName();
                     Printing.selectPrinter(ref currPrinterName);
                     form.Log("Printer " + printerName + " selected.");

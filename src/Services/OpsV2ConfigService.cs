@@ -52,8 +52,7 @@ namespace Director.Services
         {
             try
             {
-                var task = GetConfigClient().GetAsync(new Empty(), GetCallOptions()).GetAwaiter();
-                return task.GetResult();
+                return GetConfigClient().GetAsync(new Empty(), GetCallOptions()).GetAwaiter().GetResult();
             }
             catch (RpcException ex)
             {
@@ -80,8 +79,7 @@ namespace Director.Services
         {
             try
             {
-                var task = GetConfigClient().SetAsync(setRequest, GetCallOptions()).GetAwaiter();
-                var response = task.GetResult();
+                var response = GetConfigClient().SetAsync(setRequest, GetCallOptions()).GetAwaiter().GetResult();
                 return new {isRestarting = response.IsRestarting};
             }
             catch (RpcException ex)
@@ -102,10 +100,9 @@ namespace Director.Services
         {
             try
             {
-                var task = GetStatusClient()
+                return GetStatusClient()
                     .PingAsync(new PingRequest(), GetCallOptions().WithDeadline(System.DateTime.UtcNow.AddSeconds(10)))
-                    .GetAwaiter();
-                return task.GetResult();
+                    .GetAwaiter().GetResult();
             }
             catch (RpcException ex)
             {
@@ -130,10 +127,9 @@ namespace Director.Services
             {
                 try
                 {
-                    var pingTask = GetStatusClient()
+                    var pingResult = GetStatusClient()
                         .PingAsync(new PingRequest(), GetCallOptions().WithDeadline(System.DateTime.UtcNow.AddSeconds(timeoutSeconds)))
-                        .GetAwaiter();
-                    var pingResult = pingTask.GetResult();
+                        .GetAwaiter().GetResult();
                     if (pingResult.Result == PingResult.FailedDeviceError)
                     {
                         // The server is up and the RPC completed, but the terminal reported
